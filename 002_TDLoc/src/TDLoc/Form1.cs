@@ -207,6 +207,37 @@ namespace TDLoc
         {
         }
 
+        /// <summary>
+        /// One reading; the user asked for it, so the permission prompt is not suppressed.
+        /// </summary>
+        private unsafe void buttonGet_Click(object sender, EventArgs e)
+        {
+            double dLatitude = 0, dLongitude = 0, dAccuracy = 0;
+            var clsLocation = new CTDLocation();
+
+            this.textBox_Latitude.Text = this.textBox_Longitude.Text = this.textBox_Accuracy.Text = "";
+            if (clsLocation.GetLocation(false, &dLatitude, &dLongitude, &dAccuracy))
+            {
+                this.textBox_Latitude.Text = dLatitude.ToString("0.00000");
+                this.textBox_Longitude.Text = dLongitude.ToString("0.00000");
+                this.textBox_Accuracy.Text = dAccuracy.ToString();
+                this.textBox_Status.Text = "OK";
+            }
+            else if (clsLocation.IsDenied())
+            {
+                this.textBox_Status.Text = "denied";
+            }
+            else if (clsLocation.IsTimeOut())
+            {
+                this.textBox_Status.Text = "time-out";
+            }
+            else
+            {
+                this.textBox_Status.Text = "disabled";
+            }
+            this.textBox_Time.Text = (clsLocation.GetSpendTime() / 1000.0).ToString("0.000");
+        }
+
         [HandleProcessCorruptedStateExceptions]
         protected override void Dispose(bool disposing)
         {

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 
 using System.IO;
+using System.Globalization;
 using TDLoc;
 
 namespace TDLoc.Log
@@ -40,7 +41,22 @@ namespace TDLoc.Log
             
             m_mutexLog.ReleaseMutex();
 
+            if (bRet) DeleteOldLog();
+
             return bRet;
+        }
+
+        [return: MarshalAsAttribute(UnmanagedType.I1)]
+        public bool SaveData(double dLatitude, double dLongitude, double dAccuracy)
+        {
+            return Save(String.Format(CultureInfo.InvariantCulture, "{0:yyyy/MM/dd HH:mm:ss} {1},{2},{3}",
+                DateTime.Now, dLatitude, dLongitude, dAccuracy));
+        }
+
+        [return: MarshalAsAttribute(UnmanagedType.I1)]
+        public bool SaveStatus(String strMsg)
+        {
+            return Save(String.Format(CultureInfo.InvariantCulture, "{0:yyyy/MM/dd HH:mm:ss} {1}", DateTime.Now, strMsg));
         }
 
         [return: MarshalAsAttribute(UnmanagedType.I1)]

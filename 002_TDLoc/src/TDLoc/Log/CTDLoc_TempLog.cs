@@ -2,6 +2,7 @@ using System;
 using System.Text;
 
 using System.IO;
+using System.Globalization;
 using System.Runtime.InteropServices;
 
 namespace TDLoc.Log
@@ -60,6 +61,13 @@ namespace TDLoc.Log
             m_mutexLog.ReleaseMutex();
 
             return bRet;
+        }
+
+        [return: MarshalAsAttribute(UnmanagedType.I1)]
+        public bool SaveData(double dLatitude, double dLongitude, double dAccuracy)
+        {
+            return Save(String.Format(CultureInfo.InvariantCulture, "{0:yyyy/MM/dd HH:mm:ss} {1},{2},{3}",
+                DateTime.Now, dLatitude, dLongitude, dAccuracy));
         }
 
         public void DeleteOldLog()

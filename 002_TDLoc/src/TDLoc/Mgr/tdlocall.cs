@@ -35,7 +35,7 @@ internal struct TDHelperDll
     /// https://en.wikipedia.org/wiki/INI_file
     /// https://docs.microsoft.com/ko-kr/windows/win32/api/winbase/nf-winbase-getprivateprofileintw
     [DllImport("TDHelper.dll", CharSet = CharSet.Unicode)]
-    public static extern uint TDGetPrivateProfileInt(string lpAppName, string lpKeyName, Int32 nDefault, string lpFileName);
+    public static extern uint TDGetPrivateProfileInt(string lpAppName, string lpKeyName, UInt32 nDefault, string lpFileName);
 
 
     /// <summary>
