@@ -21,12 +21,12 @@ public class TDLocTests
     public const string OUTSIDE = "35.691236,139.767125,20";
 
     [Fact]
-    public void KeepAlive_LogsTheFirstPosition()
+    public void KeepAlive_LogsTheFirstPositionToTheNamedFile()
     {
         string strDir = Helpers.InDir(PROFILE);
         Helpers.Position(INSIDE);
-        string strLog = Path.Combine(strDir, "TDLocationData.txt");
-        using (Process p = Helpers.Start("TDLoc.exe", "/keep", strDir))
+        string strLog = Path.Combine(strDir, "positions.txt");
+        using (Process p = Helpers.Start("TDLoc.exe", "/keep positions.txt", strDir))
         {
             bool bLogged = Helpers.WaitFor(() => File.Exists(strLog) && File.ReadAllText(strLog).Contains(INSIDE));
             p.Kill();
