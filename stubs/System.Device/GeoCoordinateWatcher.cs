@@ -52,13 +52,11 @@ namespace System.Device.Location
 
     public class GeoPosition<T>
     {
-        public GeoPosition(DateTimeOffset dtoTimestamp, T location)
+        public GeoPosition(T location)
         {
-            Timestamp = dtoTimestamp;
             Location = location;
         }
 
-        public DateTimeOffset Timestamp { get; private set; }
         public T Location { get; private set; }
     }
 
@@ -102,7 +100,7 @@ namespace System.Device.Location
         {
             Status = GeoPositionStatus.NoData;
             Permission = GeoPositionPermission.Unknown;
-            Position = new GeoPosition<GeoCoordinate>(DateTimeOffset.Now, GeoCoordinate.Unknown);
+            Position = new GeoPosition<GeoCoordinate>(GeoCoordinate.Unknown);
         }
 
         public event EventHandler<GeoPositionChangedEventArgs<GeoCoordinate>> PositionChanged;
@@ -186,7 +184,7 @@ namespace System.Device.Location
                 {
                     eStatus = GeoPositionStatus.Ready;
                     Permission = GeoPositionPermission.Granted;
-                    Position = new GeoPosition<GeoCoordinate>(DateTimeOffset.Now, new GeoCoordinate(dLatitude, dLongitude, dAccuracy));
+                    Position = new GeoPosition<GeoCoordinate>(new GeoCoordinate(dLatitude, dLongitude, dAccuracy));
                     bNewPosition = true;
                 }
                 else
