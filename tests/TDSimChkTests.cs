@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading;
 using CalnoRex;
 using TDSimChk;
 using Xunit;
@@ -113,6 +115,7 @@ public class TDSimChkTests
             Assert.True(TD_Debug.SetSettingLevel("warning"));
             TD_Debug.WriteLine(TD_Debug.LEVEL.warning, "one");
             TD_Debug.WriteLine(TD_Debug.LEVEL.info, "two");
+            TD_Debug.WriteLine(TD_Debug.LEVEL.warning, new COMException("six", unchecked((int)0x80070005)));
 
             Assert.True(TD_Debug.SetSettingLevel(4));
             TD_Debug.WriteLine(TD_Debug.LEVEL.info, "three");
@@ -129,12 +132,27 @@ public class TDSimChkTests
             Assert.Contains("\tthree", strText);
             Assert.DoesNotContain("\tfour", strText);
             Assert.DoesNotContain("\tfive", strText);
+            Assert.Contains("COMException (0x80070005): six", strText);
         }
         finally
         {
             TD_Debug.SetSettingLevel(TD_Debug.LEVEL.error);
             TD_Debug.ConfigOutputFile("");
         }
+    }
+
+    [Fact]
+    public void SignalEvent_ReturnsTheHResultWhenNoProcessHoldsTheName()
+    {
+        string strName = "TDTest_" + Guid.NewGuid().ToString("N");
+        Assert.Equal(new WaitHandleCannotBeOpenedException().HResult, TD_ShareEvent.SignalEvent(strName));
+        using (EventWaitHandle ewh = TD_ShareEvent.CreateEventWaitHandle(strName))
+        {
+            Assert.Equal(0, TD_ShareEvent.SignalEvent(strName));
+            Assert.True(ewh.WaitOne(0));
+        }
+        Assert.Equal(unchecked((int)0x80070005), TD_Util.GetHresult(new COMException("", unchecked((int)0x80070005))));
+        Assert.Equal(-1, TD_Util.GetHresult(null));
     }
 
     [Fact]

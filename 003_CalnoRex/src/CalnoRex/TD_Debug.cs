@@ -180,11 +180,12 @@ namespace CalnoRex
                 int hResult = -1;
                 try
                 {
-                    // HResult is read by reflection because its getter is not public on .NET 4.0.
+                    // HResult is read by reflection because its getter is not public on .NET 4.0; it is
+                    // public from 4.5 on, so both public and non-public members are looked up.
                     // It stays -1 if that fails. The X format prints the two's-complement bits,
                     // e.g. -2147024894 as 0x80070002.
                     hResult = Convert.ToInt32(
-                        typeof(Exception).InvokeMember("HResult", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, excep, null, CultureInfo.InvariantCulture)
+                        typeof(Exception).InvokeMember("HResult", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, excep, null, CultureInfo.InvariantCulture)
                     );
                 }
                 catch (Exception)

@@ -68,7 +68,7 @@ namespace CalnoRex
             {
                 TD_Debug.WriteLine(TD_Debug.LEVEL.error, ex);
                 var hResult = Convert.ToInt32(
-                    typeof(Exception).InvokeMember("HResult", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, ex, null, CultureInfo.InvariantCulture)
+                    typeof(Exception).InvokeMember("HResult", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, ex, null, CultureInfo.InvariantCulture)
                 );
                 iRet = hResult;
             }
@@ -98,7 +98,7 @@ namespace CalnoRex
             {
                 TD_Debug.WriteLine(TD_Debug.LEVEL.error, ex);
                 var hResult = Convert.ToInt32(
-                    typeof(Exception).InvokeMember("HResult", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, ex, null, CultureInfo.InvariantCulture)
+                    typeof(Exception).InvokeMember("HResult", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, ex, null, CultureInfo.InvariantCulture)
                 );
                 iRet = hResult;
             }

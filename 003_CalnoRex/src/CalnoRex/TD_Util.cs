@@ -142,7 +142,7 @@ namespace CalnoRex
             try
             {
                 hResult = Convert.ToInt32(
-                    typeof(Exception).InvokeMember("HResult", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, excep, null, CultureInfo.InvariantCulture)
+                    typeof(Exception).InvokeMember("HResult", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, excep, null, CultureInfo.InvariantCulture)
                 );
             }
             catch (Exception)
