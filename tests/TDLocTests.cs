@@ -1,4 +1,5 @@
 using System;
+using System.Device.Location;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -166,16 +167,55 @@ public class TDLocTests
         string strLog = Path.Combine(Helpers.NewDir(), "data.txt");
         string[] lines = new string[200];
         for (int i = 0; i < lines.Length; i++) lines[i] = "old line " + (i + 1) + new string('.', 30);
-        File.WriteAllLines(strLog, lines);
 
         var log = new CTDLoc_Log();
         log.SetLogName(strLog);
+        Assert.False(log.DeleteOldLog());       // no log yet: nothing to trim, and the trim stays due
+        File.WriteAllLines(strLog, lines);
         Assert.True(log.SaveData(1.5, 2.5, 3));
 
         string[] kept = File.ReadAllLines(strLog);
         Assert.Equal(50, kept.Length);
         Assert.StartsWith("old line 152.", kept[0]);
         Assert.EndsWith(" 1.5,2.5,3", kept[49]);
+
+        // A trim that fails, here on its temporary file, keeps the log and frees its mutex.
+        File.WriteAllLines(strLog, lines);
+        Directory.CreateDirectory(strLog + ".tmp");
+        log = new CTDLoc_Log();
+        log.SetLogName(strLog);
+        Assert.True(log.SaveData(1.5, 2.5, 3));
+        Assert.True(Task.Run(() => log.Save("next")).Wait(5000));
+        Assert.Equal(202, File.ReadAllLines(strLog).Length);
+    }
+
+    [Fact]
+    public unsafe void GetLocation2_WhileTracking_ReturnsItsOwnFix()
+    {
+        Helpers.InDir(PROFILE);
+        Helpers.Position("");
+        var setting = new CTDLoc_Setting();
+        Assert.True(setting.LoadSettings());
+        using (var clsTracking = new CTDLocation())
+        using (var clsLocation = new CTDLocation())
+        {
+            clsTracking.SetSettings(setting);
+            clsTracking.StartLocationAsync("TDLocationData.txt");
+            // The tracking handler gets a position first, the one-shot watcher only later.
+            var thread = new Thread(() =>
+            {
+                Thread.Sleep(300);
+                CTDLocation.watcher_PositionChangedAsync(new GeoCoordinateWatcher(), new GeoPositionChangedEventArgs<GeoCoordinate>(
+                    new GeoPosition<GeoCoordinate>(new GeoCoordinate(35.7, 139.7, 50))));
+                Thread.Sleep(300);
+                Helpers.Position(INSIDE);
+            });
+            thread.Start();
+            double dLatitude = 0, dLongitude = 0, dAccuracy = 0;
+            Assert.True(clsLocation.GetLocation2(true, &dLatitude, &dLongitude, &dAccuracy));
+            thread.Join();
+            Assert.Equal(new[] { 35.681236, 139.767125, 20 }, new[] { dLatitude, dLongitude, dAccuracy });
+        }
     }
 }
 

@@ -67,6 +67,7 @@ internal class CTDLocation : IDisposable
     private void dispose_managed()
     {
         this.StopLocationAsync();
+        if (m_watcher != null) m_watcher.Dispose();
     }
 
     /// <summary>
@@ -216,6 +217,7 @@ internal class CTDLocation : IDisposable
             m_bTimeOutFlg = true;
         }
 
+        watcher.Dispose();
         sw.Stop();
 
         m_lSpend_ms = ((int)sw.ElapsedMilliseconds);
@@ -261,7 +263,8 @@ internal class CTDLocation : IDisposable
                     break;
                 }
 
-                if (g_bPositionChangedFlg)
+                // The tracking handler sets the flag too, so this watcher's own fix is needed as well.
+                if (g_bPositionChangedFlg && !watcher.Position.Location.IsUnknown)
                 {
                     // Reads from the watcher rather than from the event args, so this is the
                     // latest position at the time of the poll.
@@ -277,7 +280,7 @@ internal class CTDLocation : IDisposable
                     *dLongitude = watcher.Position.Location.Longitude;
                     *dAccuracy = watcher.Position.Location.HorizontalAccuracy;
 
-                    // The handler has already detached itself before the flag was seen.
+                    // The handler may not have detached itself yet; that is done below.
                     watcher.Stop();
                     bRet = true;
                     break;
@@ -293,12 +296,11 @@ internal class CTDLocation : IDisposable
             } while (++count < m_nRetryCnt2 + m_nRetryCnt);
         }
 
-        // If no event arrived, the handler is still attached and must be removed here.
-        if (!g_bPositionChangedFlg)
-        {
-            watcher.PositionChanged -= watcher_PositionChanged2;
-            watcher.Stop();
-        }
+        // The handler is still attached if this watcher's event has not come, or came too late,
+        // so it is removed whatever the flag says, and the watcher is released.
+        watcher.PositionChanged -= watcher_PositionChanged2;
+        watcher.Stop();
+        watcher.Dispose();
 
         sw.Stop();
 
@@ -570,7 +572,7 @@ internal class CTDLocation : IDisposable
     }
 
     /// <summary>
-    /// With bDisposing false nothing happens, since only the watcher subscription needs releasing.
+    /// With bDisposing false nothing happens, since only the watcher needs releasing.
     /// </summary>
     protected virtual void Dispose(bool bDisposing)
     {

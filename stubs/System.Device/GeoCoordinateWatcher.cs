@@ -84,7 +84,7 @@ namespace System.Device.Location
     /// Once started, re-reads the position file twice a second on a background timer, so a
     /// watcher that is never stopped does not keep the process alive.
     /// </summary>
-    public class GeoCoordinateWatcher
+    public class GeoCoordinateWatcher : IDisposable
     {
         private static readonly string s_strPositionFile = Path.Combine(Path.GetTempPath(), "TDLocPosition.txt");
 
@@ -147,6 +147,11 @@ namespace System.Device.Location
                 }
                 m_strLastLine = null;
             }
+        }
+
+        public void Dispose()
+        {
+            Stop();
         }
 
         private void ReadPosition()

@@ -94,6 +94,8 @@ namespace TDLoc.Log
         public bool DeleteOldLog()
         {
             if (DateTime.Now < m_NextCheckTime) return false;
+            // Without a log there is nothing to trim yet, and the check stays due.
+            if (!File.Exists(m_sLogFileName)) return false;
 
             // This is moved before the size test, so a file under 5600 bytes is not looked at
             // again for another 24 hours.
@@ -105,50 +107,65 @@ namespace TDLoc.Log
             {
                 m_mutexLog.WaitOne();
 
-                int nLinesTotal = 0;
-                // Ring buffer: line k goes to slot k % 50, so after reading it holds the last 50
-                // lines.
-                String[] sLines = new String[50];
-                String sTmpName = m_sLogFileName + ".tmp";
-
-                StreamReader swIn = new StreamReader(m_sLogFileName, Encoding.GetEncoding("us-ascii"));
-
-                if (false == swIn.EndOfStream)
+                StreamReader swIn = null;
+                StreamWriter swOut = null;
+                try
                 {
-                    do
+                    int nLinesTotal = 0;
+                    // Ring buffer: line k goes to slot k % 50, so after reading it holds the last 50
+                    // lines.
+                    String[] sLines = new String[50];
+                    String sTmpName = m_sLogFileName + ".tmp";
+
+                    swIn = new StreamReader(m_sLogFileName, Encoding.GetEncoding("us-ascii"));
+
+                    if (false == swIn.EndOfStream)
                     {
-                        string strLine = swIn.ReadLine();
-                        sLines[(nLinesTotal % 50)] = strLine;
-                        nLinesTotal++;
-                    } while (false == swIn.EndOfStream);
+                        do
+                        {
+                            string strLine = swIn.ReadLine();
+                            sLines[(nLinesTotal % 50)] = strLine;
+                            nLinesTotal++;
+                        } while (false == swIn.EndOfStream);
+                    }
+                    swIn.Close();
+
+                    swOut = new StreamWriter(sTmpName, true, Encoding.GetEncoding("us-ascii"));
+
+                    // Replays the ring starting from the oldest kept line. With 120 lines, nFirst is
+                    // 70, so slots 20..49 and then 0..19 are written, in order.
+                    int nFirst = nLinesTotal < 50 ? 0 : (nLinesTotal - 50);
+                    int nStart = nFirst;
+
+                    if (nLinesTotal > nFirst)
+                    {
+                        do
+                        {
+                            swOut.WriteLine(sLines[(nStart % 50)]);
+                            nStart++;
+                        } while (nStart < nLinesTotal);
+                    }
+
+                    // The delete and rename happen while the mutex is still held, so Save in another
+                    // process never finds the file missing.
+                    swOut.Close();
+                    fileInfo.Delete();
+                    fileInfo = new FileInfo(sTmpName);
+                    fileInfo.MoveTo(m_sLogFileName);
+                    return true;
                 }
-                swIn.Close();
-
-                StreamWriter swOut = new StreamWriter(sTmpName, true, Encoding.GetEncoding("us-ascii"));
-
-                // Replays the ring starting from the oldest kept line. With 120 lines, nFirst is
-                // 70, so slots 20..49 and then 0..19 are written, in order.
-                int nFirst = nLinesTotal < 50 ? 0 : (nLinesTotal - 50);
-                int nStart = nFirst;
-
-                if (nLinesTotal > nFirst)
+                catch (Exception e)
                 {
-                    do
-                    {
-                        swOut.WriteLine(sLines[(nStart % 50)]);
-                        nStart++;
-                    } while (nStart < nLinesTotal);
+                    // An IO error ends the trim; finally closes the files and frees the mutex.
+                    e.GetType().Name.ToString();    // 使ってない変数のWarning対応
+                    return false;
                 }
-
-                // The delete and rename happen while the mutex is still held, so Save in another
-                // process never finds the file missing.
-                swOut.Close();
-                fileInfo.Delete();
-                fileInfo = new FileInfo(sTmpName);
-                fileInfo.MoveTo(m_sLogFileName);
-
-                m_mutexLog.ReleaseMutex();
-                return true;
+                finally
+                {
+                    if (swIn != null) swIn.Close();
+                    if (swOut != null) swOut.Close();
+                    m_mutexLog.ReleaseMutex();
+                }
             }
         return false;
         }

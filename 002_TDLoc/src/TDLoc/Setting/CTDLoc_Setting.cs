@@ -233,22 +233,31 @@ namespace TDLoc.Setting
         [return: MarshalAsAttribute(UnmanagedType.I1)]
         public bool ReloadSettings()
         {
-            // These take two separate locks, so another thread can read defaults between
-            // InitSettings and LoadSettings.
-            InitSettings();
-            return LoadSettings();
+            // One lock over both, so another thread never reads the defaults in between. The
+            // mutex is reentrant, so the inner locks of InitSettings and LoadSettings pass.
+            using (CTDLoc_LockMutex l = new CTDLoc_LockMutex(m_mutexSetting))
+            {
+                InitSettings();
+                return LoadSettings();
+            }
         }
 
         [return: MarshalAsAttribute(UnmanagedType.I1)]
         public bool IsEnable()
         {
-            return m_bEnable;
+            using (CTDLoc_LockMutex l = new CTDLoc_LockMutex(m_mutexSetting))
+            {
+                return m_bEnable;
+            }
         }
 
         [return: MarshalAsAttribute(UnmanagedType.I1)]
         public bool IsGeoEnable()
         {
-            return ((true == m_bGeoEnable) || (true == m_bGeoMelbetecEnable));
+            using (CTDLoc_LockMutex l = new CTDLoc_LockMutex(m_mutexSetting))
+            {
+                return ((true == m_bGeoEnable) || (true == m_bGeoMelbetecEnable));
+            }
         }
 
         public UInt32 GetInterval()
