@@ -104,13 +104,15 @@ namespace CalnoRex
             string uuid = "FFFFFFFF-FFFF-FFFF-FFFF-FFFFFFFFFFFF";
             try
             {
-                var mos = new ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct");
-                var items = mos.Get();
-                foreach (var item in items)
+                using (var mos = new ManagementObjectSearcher("SELECT UUID FROM Win32_ComputerSystemProduct"))
+                using (var items = mos.Get())
                 {
-                    uuid = item.GetPropertyValue("UUID").ToString();
-                    // Only the first row is used.
-                    break;
+                    foreach (var item in items)
+                    {
+                        uuid = item.GetPropertyValue("UUID").ToString();
+                        // Only the first row is used.
+                        break;
+                    }
                 }
             }
             catch
