@@ -114,10 +114,12 @@ namespace iscttool
             else if (opts.Any(startisct))
             {
                 // Start iSCT service
-                uint defBatteryOnlyValue = uint.Parse(ConfigurationManager.AppSettings["DaytimeSleepDuration"]);
+                uint defBatteryOnlyValue;
                 // The configured value is in minutes and must be between 15 and 60 inclusive.
-                // Anything outside that range is refused before the agent is contacted.
-                if ((15 <= defBatteryOnlyValue) && (defBatteryOnlyValue <= 60))
+                // Anything outside that range, missing or not a number is refused before the
+                // agent is contacted.
+                if (uint.TryParse(ConfigurationManager.AppSettings["DaytimeSleepDuration"], out defBatteryOnlyValue)
+                    && (15 <= defBatteryOnlyValue) && (defBatteryOnlyValue <= 60))
                 {
                 }
                 else
