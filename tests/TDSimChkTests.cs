@@ -156,13 +156,13 @@ public class TDSimChkTests
     }
 
     [Fact]
-    public void PerseCommandLine_SplitsAtTheFirstEquals()
+    public void ParseCommandLine_SplitsAtTheFirstEquals()
     {
-        Dictionary<string, string> dic = TD_Util.PerseCommandLine(new[] { "TDSimChk.exe", "mode=a=b", "Flag" });
+        Dictionary<string, string> dic = TD_Util.ParseCommandLine(new[] { "TDSimChk.exe", "mode=a=b", "Flag" });
         Assert.Equal(2, dic.Count);
         Assert.Equal("a=b", dic["MODE"]);
         Assert.Equal("", dic["Flag"]);
-        Assert.Throws<ArgumentException>(() => TD_Util.PerseCommandLine(new[] { "a=1", "A=2" }, false));
+        Assert.Throws<ArgumentException>(() => TD_Util.ParseCommandLine(new[] { "a=1", "A=2" }, false));
     }
 
     [Fact]

@@ -35,8 +35,8 @@ internal class CTDLocation : IDisposable
     protected int m_nIntervalRetry2;
     protected bool m_bTimeOutFlg;
     protected bool m_bDenied;
-    protected int m_lSpend_ms;
-    protected double m_dwMovementThreshold;
+    protected int m_nSpend_ms;
+    protected double m_dMovementThreshold;
     protected bool m_bHighAccuracy;
     protected GeoCoordinateWatcher m_watcher;
     /// <summary>
@@ -53,10 +53,10 @@ internal class CTDLocation : IDisposable
         m_nIntervalRetry2 = 500;
         m_bTimeOutFlg = false;
         m_bDenied = false;
-        m_lSpend_ms = 0;
+        m_nSpend_ms = 0;
         m_watcher = null;
         m_bHighAccuracy = true;
-        m_dwMovementThreshold = 10;
+        m_dMovementThreshold = 10;
 
         if (s_LogTemp == null)
         {
@@ -91,7 +91,7 @@ internal class CTDLocation : IDisposable
 
     public void SetMovementThreshold(double dbMT)
     {
-        m_dwMovementThreshold = dbMT;
+        m_dMovementThreshold = dbMT;
 
         if (m_watcher != null)
         {
@@ -220,7 +220,7 @@ internal class CTDLocation : IDisposable
         watcher.Dispose();
         sw.Stop();
 
-        m_lSpend_ms = ((int)sw.ElapsedMilliseconds);
+        m_nSpend_ms = ((int)sw.ElapsedMilliseconds);
         return bRet;
     }
 
@@ -244,7 +244,7 @@ internal class CTDLocation : IDisposable
             eAc = GeoPositionAccuracy.Default;
         }
         var watcher = new GeoCoordinateWatcher(eAc);
-        watcher.MovementThreshold = m_dwMovementThreshold;
+        watcher.MovementThreshold = m_dMovementThreshold;
 
         g_bPositionChangedFlg = false;
         // The handler removes itself after the first event, so it fires once per call.
@@ -304,7 +304,7 @@ internal class CTDLocation : IDisposable
 
         sw.Stop();
 
-        m_lSpend_ms = ((int)sw.ElapsedMilliseconds);
+        m_nSpend_ms = ((int)sw.ElapsedMilliseconds);
 
         return bRet;
     }
@@ -348,7 +348,7 @@ internal class CTDLocation : IDisposable
         m_watcher = new GeoCoordinateWatcher(eAc);
 
         // 指定距離動いたら位置情報更新
-        m_watcher.MovementThreshold = m_dwMovementThreshold;
+        m_watcher.MovementThreshold = m_dMovementThreshold;
 
         // ステータス変更イベントハンドラ登録
         m_watcher.StatusChanged += watcher_StatusChanged;
@@ -436,7 +436,7 @@ internal class CTDLocation : IDisposable
 
     public int GetSpendTime()
     {
-        return m_lSpend_ms;
+        return m_nSpend_ms;
     }
 
     /// <summary>

@@ -16,7 +16,7 @@ namespace CalnoRex
         /// '=' keep their case and get an empty value. Repeated keys, e.g. "a=1" and "A=2", throw
         /// ArgumentException from Add.
         /// </summary>
-        public static Dictionary<string, string> PerseCommandLine(string[] cmds, bool skipfirstitem=true)
+        public static Dictionary<string, string> ParseCommandLine(string[] cmds, bool skipfirstitem=true)
         {
             Dictionary<string, string> DicBat = new Dictionary<string, string>();
             foreach (var strText in cmds)
@@ -27,11 +27,11 @@ namespace CalnoRex
                     continue;
                 }
 
-                int nDelimeterIndex = strText.IndexOf('=');
-                if (nDelimeterIndex != -1)
+                int nDelimiterIndex = strText.IndexOf('=');
+                if (nDelimiterIndex != -1)
                 {
-                    string strKey = strText.Substring(0, nDelimeterIndex);
-                    string strValue = strText.Substring(nDelimeterIndex + 1);
+                    string strKey = strText.Substring(0, nDelimiterIndex);
+                    string strValue = strText.Substring(nDelimiterIndex + 1);
 
                     DicBat.Add(strKey.ToUpper(), strValue);
                 }

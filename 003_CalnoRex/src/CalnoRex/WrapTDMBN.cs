@@ -54,8 +54,8 @@ namespace CalnoRex
             if (Ret == (uint)TD_MBN_RET.SUCCESS)
             {
                 // The parameters here run Telno, Imsi, Iccid, but the native string carries phone
-                // number, ICCID, IMSI; PurseData maps positions to names.
-                PurseData(strSimInfo, ref strTelno, ref strImsi, ref strIccid);
+                // number, ICCID, IMSI; ParseData maps positions to names.
+                ParseData(strSimInfo, ref strTelno, ref strImsi, ref strIccid);
             }
             return Ret;
         }
@@ -74,7 +74,7 @@ namespace CalnoRex
         /// Termination is attempted whether or not the flag is set, and errors are logged rather
         /// than thrown, which keeps the finalizer path from raising.
         /// </summary>
-        protected virtual void Dispose(bool disposeing)
+        protected virtual void Dispose(bool disposing)
         {
             // Terminate the TD MBN library
             try
@@ -133,9 +133,9 @@ namespace CalnoRex
         }
 
         /// <summary>
-        /// Purse târget string
+        /// Parse the target string
         /// </summary>
-        protected void PurseData(string strData, ref string Telno, ref string Imsi, ref string Iccid)
+        protected void ParseData(string strData, ref string Telno, ref string Imsi, ref string Iccid)
         {
             Telno = "";
             Imsi = "";
