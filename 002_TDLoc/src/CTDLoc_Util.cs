@@ -1,6 +1,4 @@
 using System.Threading;
-
-using System.Threading;
 using System.Security.Principal;
 using System.Security.AccessControl;
 

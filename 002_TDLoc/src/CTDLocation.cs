@@ -268,14 +268,6 @@ internal class CTDLocation : IDisposable
                 {
                     // Reads from the watcher rather than from the event args, so this is the
                     // latest position at the time of the poll.
-                    double accuracy = watcher.Position.Location.HorizontalAccuracy;
-                    double longitude = watcher.Position.Location.Longitude;
-                    double latitude = watcher.Position.Location.Latitude;
-
-                    var statusstr = "Latitude: " + latitude.ToString("0.00000") +
-                                    " Longitude: " + longitude.ToString("0.00000") +
-                                    " Altitude: " + accuracy.ToString();
-
                     *dLatitude = watcher.Position.Location.Latitude;
                     *dLongitude = watcher.Position.Location.Longitude;
                     *dAccuracy = watcher.Position.Location.HorizontalAccuracy;
@@ -368,20 +360,6 @@ internal class CTDLocation : IDisposable
     /// </summary>
     public void GetCurrentPos()
     {
-        // 進行状況の出力
-        {
-            var statusstr = "Status: " + m_watcher.Status;
-            var permissionstr = "Permission: " + m_watcher.Permission;
-        }
-
-        double accuracy = m_watcher.Position.Location.HorizontalAccuracy;
-        double longitude = m_watcher.Position.Location.Longitude;
-        double latitude = m_watcher.Position.Location.Latitude;
-
-        var posMsg = "Latitude: " + latitude.ToString("0.00000") +
-                        " Longitude: " + longitude.ToString("0.00000") +
-                        " Accuracy: " + accuracy.ToString();
-
         // 位置情報を取得していた場合
         if (m_watcher.Status == GeoPositionStatus.Ready)
         {
@@ -454,17 +432,6 @@ internal class CTDLocation : IDisposable
     // 位置情報が変更された時の処理
     public static void watcher_PositionChangedAsync(object sender, GeoPositionChangedEventArgs<GeoCoordinate> e)
     {
-        // sender を GeoCoordinateWatcher にキャストする
-        var watcher = (GeoCoordinateWatcher)sender;
-
-        // 進行状況の出力
-        var statusstr = "Status: " + watcher.Status;
-        var permissionstr = "Permission: " + watcher.Permission;
-
-        var longstr = "Latitude: " + e.Position.Location.Latitude.ToString("0.00000");
-        var latstr = "Longitude: " + e.Position.Location.Longitude.ToString("0.00000");
-        var horizstr = "Accuracy: " + e.Position.Location.HorizontalAccuracy;
-
         // Only the first position after the flag is cleared goes to the main log. Later positions
         // reach it only on a violation.
         if (!g_bPositionChangedFlg)
@@ -511,9 +478,6 @@ internal class CTDLocation : IDisposable
 
     public static void watcher_StatusChanged(object sender, GeoPositionStatusChangedEventArgs e)
     {
-        // 進行状況の出力
-        var statusstr = "Status: " + e.Status;
-
         // 結果の出力
         string msg;
         switch (e.Status)
@@ -563,9 +527,8 @@ internal class CTDLocation : IDisposable
         catch (WaitHandleCannotBeOpenedException)
         {
         }
-        catch (UnauthorizedAccessException exc)
+        catch (UnauthorizedAccessException)
         {
-            var msg = String.Format("Unauthorized access: {0}", exc.Message);
         }
 
         return bRet;

@@ -87,8 +87,6 @@ namespace TDLoc.Log
                 return;
             }
 
-            String strMsg = String.Format("{0}(): {1}", "TDLoc::Log::CTDLoc_TempLog::DeleteOldLog", "Start to delete old log files.");
-
             // 今日中は消さない
             int[] nDay = new int[2];
             // The kept window runs from the day of the month 14 days ago through today. Only the
@@ -131,24 +129,18 @@ namespace TDLoc.Log
                             {
                                 System.IO.File.Delete(files[i]);
                             }
-                            catch (Exception e)
+                            catch (Exception)
                             {
-                                String msg = String.Format("{0}(): {1}",
-                                    "TDLoc::Log::CTDLoc_TempLog::DeleteOldLog", e.Message);
                             }
                         }
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        String msg = String.Format("{0}(): {1}",
-                            "TDLoc::Log::CTDLoc_TempLog::DeleteOldLog", e.Message);
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                String msg = String.Format("{0}(): {1}",
-                    "TDLoc::Log::CTDLoc_TempLog::DeleteOldLog", e.Message);
             }
         }
 

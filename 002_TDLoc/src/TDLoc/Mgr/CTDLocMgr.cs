@@ -66,7 +66,6 @@ namespace TDLoc.Mgr
             }
             catch (Exception ex)
             {
-                string sErr1 = ex.Message;
                 m_LogTemp.Save(ex.Message);
                 return true;
             }
@@ -84,8 +83,6 @@ namespace TDLoc.Mgr
 
         public bool CheckCommandline()
         {
-            string cmd = System.Environment.CommandLine;
-
             string[] args = System.Environment.GetCommandLineArgs();
             bool bCfg = false;
 
@@ -164,12 +161,12 @@ namespace TDLoc.Mgr
             {
                 // The interval is in seconds. WaitSignals adds 10 seconds of slack, so an interval
                 // of 60 waits up to 70 seconds.
-                int nWaitRet = (int)WaitSignals((int)m_Settings.GetInterval());
+                event_type nWaitRet = WaitSignals((int)m_Settings.GetInterval());
 
                 switch (nWaitRet)
                 {
-                    case (int)event_type.timeout:
-                    case (int)event_type.location:
+                    case event_type.timeout:
+                    case event_type.location:
                         m_Settings.ReloadSettings();
                         // When both features have been disabled by a reload, one more reading is
                         // still taken below, and then the loop exits.
@@ -181,12 +178,12 @@ namespace TDLoc.Mgr
                         clsLocation.ResetSettings();
                         clsLocation.GetCurrentPos();
                         break;
-                    case (int)event_type.terminate:
+                    case event_type.terminate:
                         // got Quit request
                         clsLocation.GetCurrentPos();
                         bQuit = true;
                         break;
-                    case (int)event_type.reload:
+                    case event_type.reload:
                         m_Settings.ReloadSettings();
 
                         if (!m_Settings.IsEnable())
@@ -200,7 +197,7 @@ namespace TDLoc.Mgr
                         m_Settings.SetNoActionTime(0);
                         clsLocation.GetCurrentPos();
                         break;
-                    case (int)event_type.geofence:
+                    case event_type.geofence:
                         TDHelperDll.TDSVC_ExecuteGeofenceAction();
                         // A geofence signal skips the exit check and takes no reading. Only the
                         // geofence action runs.
@@ -215,8 +212,6 @@ namespace TDLoc.Mgr
                 }
                 if (bQuit || bLastLocationRequired) break;
             } // while (true)
-
-            string s = "TDLoc::Mgr::CTDLocMgr::DoAction2" + " Leave.";
             return nErrCode;
         }
 
@@ -239,9 +234,8 @@ namespace TDLoc.Mgr
             catch (WaitHandleCannotBeOpenedException)
             {
             }
-            catch (UnauthorizedAccessException e)
+            catch (UnauthorizedAccessException)
             {
-                string.Format("Unauthorized access: {0}", e.Message);
             }
             return bResult;
         }
@@ -260,9 +254,8 @@ namespace TDLoc.Mgr
             catch (WaitHandleCannotBeOpenedException)
             {
             }
-            catch (UnauthorizedAccessException e)
+            catch (UnauthorizedAccessException)
             {
-                string.Format("Unauthorized access: {0}", e.Message);
             }
             return bResult;
         }
@@ -281,9 +274,8 @@ namespace TDLoc.Mgr
             catch (WaitHandleCannotBeOpenedException)
             {
             }
-            catch (UnauthorizedAccessException e)
+            catch (UnauthorizedAccessException)
             {
-                string.Format("Unauthorized access: {0}", e.Message);
             }
             return bResult;
         }
@@ -363,9 +355,8 @@ namespace TDLoc.Mgr
                             m_eventSettingsUpdated = EventWaitHandle.OpenExisting(@"Global\TDLoc_AgentSettingsAreUpdated");
 
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
-                            string.Format("Erro: SettingsUpdated event: {0}", ex.Message);
                         }
                     }   // if (TDSVC_CreateEventForAgentSettingsUpdate(@"Global\TDLoc_AgentSettingsAreUpdated", 1) != 0 )
                 }   //   if ( m_eventSettingsUpdated == null) 
@@ -386,7 +377,6 @@ namespace TDLoc.Mgr
                 // The timeout is in milliseconds. For example, nTimeout 60 gives (60+10)*1000 =
                 // 70000.
                 int nEvent = WaitHandle.WaitAny(eventHandleList.ToArray(), (nTimeout + 10) * 1000);
-                string.Format("Get event: {0}", nEvent);
                 // WaitTimeout is larger than any valid index, so this test covers every signalled
                 // index and the timeout. Any other result leaves the value as err.
                 if (nEvent <= WaitHandle.WaitTimeout)
@@ -423,16 +413,13 @@ namespace TDLoc.Mgr
             catch (WaitHandleCannotBeOpenedException)
             {
             }
-            catch (UnauthorizedAccessException e)
+            catch (UnauthorizedAccessException)
             {
-                string.Format("Unauthorized access: {0}", e.Message);
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string.Format("Error: {0}", e.Message);
             }
 
-            string DebugMsg2 = string.Format("TDLoc::Mgr::CTDLocMgr::WaitSignals Event ID {0}", nRet);
             return nRet;
         }
     }

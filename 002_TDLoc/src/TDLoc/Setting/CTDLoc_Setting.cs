@@ -108,18 +108,16 @@ namespace TDLoc.Setting
                 {
                     UInt32 v;
 
-                    v = TDHelperDll.TDGetPrivateProfileInt("Location", "Mode", (UInt32)0, "____01");
+                    v = TDHelperDll.TDGetPrivateProfileInt("Location", "Mode", 0, "____01");
                     // Only 1 enables; any other value disables.
                     m_bEnable = (v == 1);
 
-                    v = TDHelperDll.TDGetPrivateProfileInt("Location", "GetInterval", (UInt32)900, "____01");
+                    v = TDHelperDll.TDGetPrivateProfileInt("Location", "GetInterval", 900, "____01");
                     m_nInterval = v;
-                    String msg = String.Format("TDLoc::Setting::CTDLoc_Setting::LoadSettings" +
-                        " Location::GetInterval = {0}", v);
                     // Values under 300 are raised to 300. There is no upper limit.
                     if (m_nInterval < 300) m_nInterval = 300;
 
-                    v = TDHelperDll.TDGetPrivateProfileInt("Location", "SaveBattery", (UInt32)0, "____01");
+                    v = TDHelperDll.TDGetPrivateProfileInt("Location", "SaveBattery", 0, "____01");
                     m_bHighAccuracy = (v == 0);
 
                     v = TDHelperDll.TDGetPrivateProfileInt("Location", "Movement", 0, "____01");
@@ -151,7 +149,6 @@ namespace TDLoc.Setting
                         // m_bGeoEnable is only ever set false, so only the partner areas can turn
                         // geofencing on.
                         m_bGeoEnable = false;
-                        System.Text.StringBuilder sb = new System.Text.StringBuilder(1024);
                     }
 
                     m_bGeoMelbetecEnable = false;
@@ -208,22 +205,19 @@ namespace TDLoc.Setting
                             m_AreasMelbetec[i].dLongitude = (System.Convert.ToUInt32(ss[1], 16)) / 186413.5111;
                             m_AreasMelbetec[i].nRange = System.Convert.ToUInt32(ss[2], 16);
                         }
-                        String msgT = String.Format("TDLoc::Setting::CTDLoc_Setting::LoadSettings" + " GFArea{0} = {1}", nIndex, sbT.ToString());
                     }
 
                     v = TDHelperDll.TDGetPrivateProfileInt("MelbetecLN.Trigger", "AccuracyThreshold", 0, "____01");
                     // 0 keeps 65535.
                     if (v != 0) m_dAccuracyThresholdMelbetec = v;
                 }
-                catch (DllNotFoundException e)
+                catch (DllNotFoundException)
                 {
                     bRet = false;
-                    String msg = String.Format("TDLoc::Setting::CTDLoc_Setting::LoadSettings" + " Error: {0}", e.Message);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     bRet = false;
-                    String msg = String.Format("Error: {0}", e.Message);
                 }
 
                 return bRet;
@@ -293,20 +287,17 @@ namespace TDLoc.Setting
 
                 if ((false == m_bGeoEnable) && (false == m_bGeoMelbetecEnable))
                 {
-                    String msg = String.Format("{0}{1}", "TDLoc::Setting::CTDLoc_Setting::CheckGeofenceArea", " GeoFence Setting is OFF.");
                     return true;
                 }
 
                 if (false != CheckExceptionInterval())
                 {
-                    String msg = String.Format("{0}{1}", "TDLoc::Setting::CTDLoc_Setting::CheckGeofenceArea", " You are in exception time.");
                     return true;
                 }
 
                 // bRet is true, so this tests for a match.
                 if (bRet == CompareArea_Exception(dLatitude, dLongitude, dAccuracy))
                 {
-                    String msg = String.Format("{0}{1}", "TDLoc::Setting::CTDLoc_Setting::CheckGeofenceArea", " You are in exception area.");
                     return true;
                 }
 
@@ -318,7 +309,6 @@ namespace TDLoc.Setting
                 {
                     if (bRet == CompareArea_Melbetec(dLatitude, dLongitude, dAccuracy))
                     {
-                        String msg = String.Format("{0}{1}", "TDLoc::Setting::CTDLoc_Setting::CheckGeofenceArea", " You are in the area of Melbetec.");
                         return true;
                     }
                 }
@@ -327,7 +317,6 @@ namespace TDLoc.Setting
                 {
                     if (bRet == CompareArea_TDBiz(dLatitude, dLongitude, dAccuracy))
                     {
-                        String msg = String.Format("{0}{1}", "TDLoc::Setting::CTDLoc_Setting::CheckGeofenceArea", " You are in the area of SOLNOZO-Biz.");
                         return true;
                     }
                 }
@@ -351,25 +340,11 @@ namespace TDLoc.Setting
                 {
                     for (int i = 0; i < Areas.Length; i++)
                     {
-                        {
-                            UInt32 nRange = Areas[i].nRange;
-                            double dLng = Areas[i].dLongitude;
-                            double dLat = Areas[i].dLatitude;
-                            String msg = String.Format("{0}{1}{2}{3}{4}{5}{6}", "TDLoc::Setting::CTDLoc_Setting::CompareArea_Exception",
-                                " Lat", dLat, ", Lng", dLng, ", Rng", nRange);
-                        }
-
                         if (0 != m_ExceptionAreas[i].nRange)
                         {
                             double dist = Module1.calcDistHubeny(
                                 m_ExceptionAreas[i].dLatitude, m_ExceptionAreas[i].dLongitude,
                                 dLatitude, dLongitude);
-
-                            {
-                                double dBuf = dist;
-                                String msg = String.Format("{0}{1}{2}", "TDLoc::Setting::CTDLoc_Setting::CompareArea_Exception",
-                                " Distance", dBuf);
-                            }
                             if (dist <= (m_ExceptionAreas[i].nRange + dAccuracy))
                             {
                                 bRet = true;
