@@ -138,7 +138,7 @@ namespace CalnoRex
                 System.Diagnostics.StackFrame stackFrame = new System.Diagnostics.StackFrame(1, true);
                 strFullPathName = stackFrame.GetFileName();
                 nLineNumber = stackFrame.GetFileLineNumber();
-                strMethodName = stackFrame.GetMethod().Name.ToString();
+                strMethodName = stackFrame.GetMethod().Name;
 
                 // Tab-separated fields: local time in the current culture, level, managed thread
                 // id, file(line), method, message.
@@ -167,7 +167,7 @@ namespace CalnoRex
             System.Diagnostics.StackFrame stackFrame = new System.Diagnostics.StackFrame(1, true);
             strFullPathName = stackFrame.GetFileName();
             nLineNumber = stackFrame.GetFileLineNumber();
-            strMethodName = stackFrame.GetMethod().Name.ToString();
+            strMethodName = stackFrame.GetMethod().Name;
 
             if (string.IsNullOrEmpty(TD_Debug.strLogFileName))
                 return;
@@ -220,7 +220,7 @@ namespace CalnoRex
             System.Diagnostics.StackFrame stackFrame = new System.Diagnostics.StackFrame(2, true);
             strFullPathName = stackFrame.GetFileName();
             nLineNumber = stackFrame.GetFileLineNumber();
-            strMethodName = stackFrame.GetMethod().Name.ToString();
+            strMethodName = stackFrame.GetMethod().Name;
 
             if (string.IsNullOrEmpty(TD_Debug.strLogFileName))
                 return;

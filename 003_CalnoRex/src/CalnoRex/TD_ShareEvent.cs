@@ -67,10 +67,9 @@ namespace CalnoRex
             catch (Exception ex)
             {
                 TD_Debug.WriteLine(TD_Debug.LEVEL.error, ex);
-                var hResult = Convert.ToInt32(
+                iRet = Convert.ToInt32(
                     typeof(Exception).InvokeMember("HResult", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, ex, null, CultureInfo.InvariantCulture)
                 );
-                iRet = hResult;
             }
             return iRet;
         }
@@ -80,7 +79,7 @@ namespace CalnoRex
         /// -1 : timeout,
         /// etc.: hresult
         /// </returns>
-        public static int WaitEvent(string strEventName, int millisecondsTimeout = -1 /* (= INFINITE) */ )
+        public static int WaitEvent(string strEventName, int millisecondsTimeout = Timeout.Infinite)
         {
             int iRet = 0;
             try
@@ -97,10 +96,9 @@ namespace CalnoRex
             catch (Exception ex)
             {
                 TD_Debug.WriteLine(TD_Debug.LEVEL.error, ex);
-                var hResult = Convert.ToInt32(
+                iRet = Convert.ToInt32(
                     typeof(Exception).InvokeMember("HResult", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.GetProperty, null, ex, null, CultureInfo.InvariantCulture)
                 );
-                iRet = hResult;
             }
 
             return iRet;
