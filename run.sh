@@ -8,11 +8,11 @@ prog=${1:-}
 shift || true
 case "$prog" in
     iscttool)
-        bin=$top/001_iscttool/bin/Debug/net48
+        bin=$top/iscttool/bin/Debug/net48
         agent='C:\Program Files\Intel\Intel(R) Smart Connect Technology Agent\iSCTAgent.exe'
         [ -e "$agent" ] || cp "$bin/iSCT.dll" "$agent" ;;
-    TDLoc) bin=$top/002_TDLoc/bin/Debug/net48 ;;
-    TDSimChk) bin=$top/003_CalnoRex/bin/Debug/net48 ;;
+    TDLoc) bin=$top/TDLoc/bin/Debug/net48 ;;
+    TDSimChk) bin=$top/CalnoRex/bin/Debug/net48 ;;
     *) echo "usage: $0 iscttool|TDLoc|TDSimChk [options]" >&2; exit 2 ;;
 esac
 exec mono "$bin/$prog.exe" "$@"
